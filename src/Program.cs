@@ -5,6 +5,19 @@ using System.Text;
 public static class Program
 {
     /// <summary>
+    /// Connect to the host's pipe and serve it with the devices of the first OpenCL platform
+    /// </summary>
+    /// <param name="args">args[0]: name of the host's pipe</param>
+    public static void Main(string[] args)
+    {
+        var dev = Cloo.ComputePlatform.Platforms[0].Devices;
+        var clContext = new Cloo.ComputeContext(dev, null, null, IntPtr.Zero);
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", args[0], System.IO.Pipes.PipeDirection.InOut);
+        pipe.Connect();
+        StartPipeServer(pipe, dev[0], dev, clContext);
+    }
+
+    /// <summary>
     /// Send a message over a pipe indicator the length of the following message, along with the message itself
     /// </summary>
     /// <param name="pipe">PipeStream</param>
@@ -50,10 +63,10 @@ public static class Program
                 // Read no more than what remains of this message, so bytes of the next message
                 // stay in the pipe.
                 var count = pipe.Read(chunk, 0, (int)Math.Min(chunk.Length, size - buf.Length));
-                // If the pipe closes mid-message, the loop stops and the shorter buffer is
-                // returned.
+                // If the pipe closes mid-message, EndOfStreamException is raised, as for the length
+                // header.
                 if (count == 0)
-                    break;
+                    throw new System.IO.EndOfStreamException();
                 buf.Write(chunk, 0, count);
             }
             return buf.ToArray();
@@ -99,8 +112,10 @@ public static class Program
 
                 // Only the binary of the first device in the list is sent back.
                 WriteMessage(pipe, clProgram.Binaries[0]);
-                // Wait until the host has read the reply before blocking on the next read.
-                pipe.WaitForPipeDrain();
+                // Wait until the host has read the reply before blocking on the next read; only
+                // Windows supports this call.
+                if (OperatingSystem.IsWindows())
+                    pipe.WaitForPipeDrain();
             }
             if (String.Equals(xmlCode, "END"))
                 break;
