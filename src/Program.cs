@@ -95,7 +95,8 @@ public static class Program
             //if we receive message "END", shutdown server
             if (xmlCode.Length > 0 && !String.Equals(xmlCode, "END"))
             {
-                var clProgram = new Cloo.ComputeProgram(clContext, xmlCode);
+                using var clProgram = new Cloo.ComputeProgram(clContext, xmlCode);
+                var built = true;
                 try
                 {
                     clProgram.Build(
@@ -106,12 +107,13 @@ public static class Program
                 }
                 catch (Cloo.ComputeException)
                 {
-                    // The build log is printed, and execution still falls through to send a reply.
+                    // The build log is printed, and the reply is empty.
                     Console.Out.WriteLine(clProgram.GetBuildLog(clDevice));
+                    built = false;
                 }
 
                 // Only the binary of the first device in the list is sent back.
-                WriteMessage(pipe, clProgram.Binaries[0]);
+                WriteMessage(pipe, built ? clProgram.Binaries[0] : new byte[0]);
                 // Wait until the host has read the reply before blocking on the next read; only
                 // Windows supports this call.
                 if (OperatingSystem.IsWindows())

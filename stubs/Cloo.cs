@@ -61,7 +61,7 @@ public unsafe class ComputeContext
     }
 }
 
-public unsafe class ComputeProgram
+public unsafe class ComputeProgram : IDisposable
 {
     readonly ComputeContext context;
     readonly nint handle;
@@ -88,15 +88,17 @@ public unsafe class ComputeProgram
         return Encoding.UTF8.GetString(log).TrimEnd('\0');
     }
 
+    public void Dispose() => Check(Api.ReleaseProgram(handle));
+
     public byte[][] Binaries
     {
         get
         {
             var sizes = new nuint[context.Devices.Count];
-            Api.GetProgramInfo(handle, ProgramInfo.BinarySizes, (nuint)(sizes.Length * sizeof(nuint)), sizes, (nuint*)null);
+            Check(Api.GetProgramInfo(handle, ProgramInfo.BinarySizes, (nuint)(sizes.Length * sizeof(nuint)), sizes, (nuint*)null));
             var binaries = sizes.Select(size => GC.AllocateArray<byte>((int)size, true)).ToArray();
             var pointers = binaries.Select(binary => Marshal.UnsafeAddrOfPinnedArrayElement(binary, 0)).ToArray();
-            Api.GetProgramInfo(handle, ProgramInfo.Binaries, (nuint)(pointers.Length * sizeof(nint)), pointers, (nuint*)null);
+            Check(Api.GetProgramInfo(handle, ProgramInfo.Binaries, (nuint)(pointers.Length * sizeof(nint)), pointers, (nuint*)null));
             return binaries;
         }
     }
