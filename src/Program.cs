@@ -90,12 +90,12 @@ public static class Program
         {
             //blocking read
             var message = ReadMessage(pipe);
-            var xmlCode = Encoding.UTF8.GetString(message);
+            var clSource = Encoding.UTF8.GetString(message);
 
             //if we receive message "END", shutdown server
-            if (xmlCode.Length > 0 && !String.Equals(xmlCode, "END"))
+            if (clSource.Length > 0 && !String.Equals(clSource, "END"))
             {
-                using var clProgram = new Cloo.ComputeProgram(clContext, xmlCode);
+                using var clProgram = new Cloo.ComputeProgram(clContext, clSource);
                 var built = true;
                 try
                 {
@@ -119,7 +119,7 @@ public static class Program
                 if (OperatingSystem.IsWindows())
                     pipe.WaitForPipeDrain();
             }
-            if (String.Equals(xmlCode, "END"))
+            if (String.Equals(clSource, "END"))
                 break;
         }
     }
