@@ -103,7 +103,7 @@ public static class Program
                         dev,
                         "-cl-strict-aliasing -cl-single-precision-constant -cl-denorms-are-zero -cl-mad-enable -cl-no-signed-zeros -cl-fast-relaxed-math",
                         null,
-                        new IntPtr(0));
+                        IntPtr.Zero);
                 }
                 catch (Cloo.ComputeException)
                 {
